@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+using System.Security.Cryptography;
+
+namespace ClipSyncProApp {
+    /// <summary>
+    /// Plain mutable record; fields are public and unvalidated, so any may be null.
+    /// </summary>
+    public sealed class ClipEntry {
+        public string Id, Content, Category, CreatedAt;
+        public bool Encrypted;
+        public string CipherPayload;
+    }
+}
