@@ -10,4 +10,13 @@ namespace ClipSyncProApp {
         public bool Encrypted;
         public string CipherPayload;
     }
+
+    public static class Program {
+        [System.STAThread]
+        public static void Main() {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
 }
