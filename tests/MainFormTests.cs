@@ -71,6 +71,10 @@ namespace ClipSyncProApp.Tests
                 Clipboard.SetText(new string('x', 300));
                 Deliver(form, WM_CLIPBOARDUPDATE, 0);
                 Assert.Equal(new string('x', 240) + "...", Rows(form)[0]);
+                // Only the row is cut: copying the entry back restores the whole text.
+                Find<ListView>(form).Items[0].Selected = true;
+                Click(form, "Copy Selected");
+                Assert.Equal(new string('x', 300), Clipboard.GetText());
 
                 // At 500 entries the oldest is dropped for the new one.
                 var items = Field<List<ClipEntry>>(form, "_items");
